@@ -54,7 +54,7 @@ public sealed partial class WaterproofBrushPlugin
     private MethodInfo _externalCameraStop;
 
     internal bool WaterproofCameraActive { get { return Ready && _paintCamera; } }
-    internal bool CameraInputSuppressed { get { return _cameraChord || Time.unscaledTime < _cameraSuppressUntil; } }
+    internal bool CameraInputSuppressed { get { return _cameraChord || Time.unscaledTime < _cameraSuppressUntil || ValheimBuildCamera.ClearBuildingView.Capturing; } }
     internal bool CameraOwnsControls { get { return WaterproofCameraActive || CameraInputSuppressed; } }
     internal float CameraWaterproofReach { get { return CameraMath.Clamp(_cameraReach.Value, 50f, 5f, 50f); } }
     private float CameraRadius { get { return CameraMath.Clamp(_cameraRadius.Value, 50f, 8f, 50f); } }
@@ -65,6 +65,8 @@ public sealed partial class WaterproofBrushPlugin
             "Enter/leave waterproofing free camera; only while Waterproof Brush is equipped.");
         _cameraResetKey = Config.Bind("Camera controls", "ResetViewKey", new KeyboardShortcut(KeyCode.F7),
             "Reset the active waterproofing camera.");
+        ValheimBuildCamera.ClearBuildingView.Initialize(this);
+        ValheimBuildCamera.ClearBuildingView.MigrateReset(_cameraResetKey);
         _cameraController = Config.Bind("Camera controls", "ControllerStickToggle", true,
             "Press both stick buttons together to toggle. Release both before toggling again.");
         _cameraHideBody = Config.Bind("Camera view", "HideLocalPlayer", true,
@@ -290,6 +292,7 @@ public sealed partial class WaterproofBrushPlugin
         _cameraToggle.CancelPending();
         if (!_paintCamera) return;
         _paintCamera = false;
+        ValheimBuildCamera.ClearBuildingView.Stop();
         try { if (_cameraPlayer) _cameraPlayer.m_onDamaged -= WaterproofCameraDamaged; }
         catch (Exception ex) { ReportOnce("camera.damage.restore", ex); }
         RestoreWaterproofBody();
@@ -327,7 +330,8 @@ public sealed partial class WaterproofBrushPlugin
     }
 
     private void OnDisable() { StopBrushCamera("Plugin disabled"); _cameraToggle.Reset(true); _cameraChord = false; _cameraSuppressUntil = 0f; }
-    private void OnApplicationFocus(bool focused) { if (!focused) { StopBrushCamera("Focus lost"); _cameraToggle.Reset(true); } }
+    private void OnApplicationFocus(bool focused) { ValheimBuildCamera.ClearBuildingView.FocusChanged(focused); if (!focused) { StopBrushCamera("Focus lost"); _cameraToggle.Reset(true); } }
+    private void OnGUI() { if (Ready && !Headless) ValheimBuildCamera.ClearBuildingView.Draw(WaterproofCameraActive, CameraModal()); }
 
     private void ReleaseExternalBuildCamera()
     {

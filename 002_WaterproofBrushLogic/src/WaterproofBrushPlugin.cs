@@ -171,6 +171,7 @@ public sealed partial class WaterproofBrushPlugin : BaseUnityPlugin
         if (!Headless)
         {
             TickBrushCamera();
+            ValheimBuildCamera.ClearBuildingView.Tick(WaterproofCameraActive, CameraModal());
             if (_diagnosticKey != null && _diagnosticKey.Value.IsDown()) DumpStatus();
         }
         if (Time.unscaledTime < _nextMaintenance) return;
@@ -338,6 +339,7 @@ public sealed partial class WaterproofBrushPlugin : BaseUnityPlugin
         if (!Headless) StopBrushCamera("Plugin destroyed");
         Ready = false;
         if (!Headless) ReleaseFeedback();
+        ValheimBuildCamera.ClearBuildingView.Shutdown();
         if (_harmony != null) _harmony.UnpatchAll(PluginGuid);
         BrushWeatherProtection.Uninstall();
         BrushServerProtection.Uninstall();

@@ -13,19 +13,19 @@ using WaterproofBrushLogic;
 [HarmonyPatch(typeof(ObjectDB), "Awake")]
 static class BrushDbAwakePatch
 {
-    static void Postfix(ObjectDB __instance) => WaterproofBrushPlugin.SafeRegister(__instance);
+    internal static void Postfix(ObjectDB __instance) => WaterproofBrushPlugin.SafeRegister(__instance);
 }
 
 [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
 static class BrushDbCopyPatch
 {
-    static void Postfix(ObjectDB __instance) => WaterproofBrushPlugin.SafeRegister(__instance);
+    internal static void Postfix(ObjectDB __instance) => WaterproofBrushPlugin.SafeRegister(__instance);
 }
 
 [HarmonyPatch(typeof(ZNetScene), "Awake")]
 static class BrushScenePatch
 {
-    static void Postfix() => WaterproofBrushPlugin.SafeRegister(ObjectDB.instance);
+    internal static void Postfix() => WaterproofBrushPlugin.SafeRegister(ObjectDB.instance);
 }
 
 [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
@@ -268,7 +268,7 @@ static class BrushServerProtection
         if (!ReferenceEquals(_world, __instance))
         {
             int migrated = 0;
-            foreach (var z in ___m_objectsByID.Values) if (ApplyNative(z)) migrated++;
+            foreach (var z in ___m_objectsByID.Values) if (ApplyNative(z)) { migrated++; if (Queued.Add(z.m_uid)) Pending.Enqueue(z.m_uid); }
             _world = __instance; _log?.Invoke("[serverweather.world] Ready for vanilla clients; upgraded saved coatings=" + migrated);
         }
         int work = Math.Min(32, Pending.Count);

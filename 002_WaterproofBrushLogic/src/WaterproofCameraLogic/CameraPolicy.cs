@@ -2,6 +2,20 @@ using System;
 
 namespace WaterproofCameraLogic
 {
+    internal struct MovementVector
+    {
+        internal float X;
+        internal float Y;
+        internal float Z;
+
+        internal MovementVector(float x, float y, float z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+    }
+
     internal static class CameraMath
     {
         internal static float FreeCameraRange(float baseMetres, float minimumBase, float multiplier)
