@@ -173,7 +173,7 @@ namespace StandInHost
             Make<ZoneSystem>("ZoneSystem");
             var places = new Dictionary<string, Vector3>
             {
-                { "piece_workbench", new Vector3(0f, 0f, -2f) }, { "wood_wall", new Vector3(0f, 0f, 3f) }, { "hardwood_beam", new Vector3(2f, 0f, 3f) },
+                { "piece_workbench", new Vector3(0f, 0f, -2f) }, { "wood_wall", new Vector3(1.5f, 0f, 3f) }, { "hardwood_beam", new Vector3(3.5f, 0f, 2f) },
                 { "stone_wall", new Vector3(-2.5f, 0f, 3f) }, { "warded_wall", new Vector3(4f, 0f, -1f) }, { "ward", new Vector3(5f, 0f, -1f) },
                 { "far_wall", new Vector3(0f, 0f, 20f) }, { "chest", new Vector3(-3f, 0f, -2f) }
             };
