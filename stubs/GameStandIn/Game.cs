@@ -175,21 +175,21 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
 
+    /// <summary>Stacks onto items of the same kind, the rest into the first empty slot; false when it doesn't all fit.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
-        int left = item.m_stack;
-        foreach (ItemDrop.ItemData stack in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality))
+        List<ItemDrop.ItemData> stacks = m_inventory.Where(i => i != item && i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality).ToList();
+        int room = stacks.Sum(i => Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
+        Vector2i? slot = EmptySlot();
+        if (room < item.m_stack && slot == null) return false;
+        foreach (ItemDrop.ItemData stack in stacks)
         {
-            int room = Math.Min(left, stack.m_shared.m_maxStackSize - stack.m_stack);
-            if (room <= 0 || stack == item) continue;
-            stack.m_stack += room;
-            left -= room;
+            int moved = Math.Min(item.m_stack, Math.Max(0, stack.m_shared.m_maxStackSize - stack.m_stack));
+            stack.m_stack += moved;
+            item.m_stack -= moved;
         }
-        if (left > 0)
+        if (item.m_stack > 0)
         {
-            Vector2i? slot = EmptySlot();
-            if (slot == null) { Changed(false, false); return left < item.m_stack; }
-            item.m_stack = left;
             item.m_gridPos = slot.Value;
             m_inventory.Add(item);
         }

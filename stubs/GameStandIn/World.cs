@@ -57,6 +57,7 @@ public class ZDO
     public ZDO Clone() { var copy = (ZDO)MemberwiseClone(); copy.m_bools = new Dictionary<int, bool>(m_bools); return copy; }
 
     public bool GetBool(int hash, bool defaultValue) { return m_bools.TryGetValue(hash, out bool value) ? value : defaultValue; }
+    internal bool TryGetBool(int hash, out bool value) { return m_bools.TryGetValue(hash, out value); }
     public bool GetBool(string name, bool defaultValue) { return GetBool(name.GetStableHashCode(), defaultValue); }
     public void Set(int hash, bool value) { m_bools[hash] = value; }
     public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
@@ -168,9 +169,7 @@ public class ZNetView : MonoBehaviour
             foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
             {
                 if (field.FieldType != typeof(bool)) continue;
-                int key = (type + "." + field.Name).GetStableHashCode();
-                bool present = m_zdo.GetBool(key, false) || !m_zdo.GetBool(key, true);
-                if (present) field.SetValue(component, m_zdo.GetBool(key, false));
+                if (m_zdo.TryGetBool((type + "." + field.Name).GetStableHashCode(), out bool value)) field.SetValue(component, value);
             }
         }
     }
