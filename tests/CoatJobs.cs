@@ -22,7 +22,7 @@ public class CoatJobs
         Assert.Contains("[coat.ok] piece=wood_wall; zdo=1:2; useResin=False", output);
         Assert.Equal(1, HostRun.Count(output, "[coat.ok] piece=wood_wall"));
         string first = output.Split("== status")[1];
-        Assert.Contains("message Center: This piece is already waterproof.", first);
+        Assert.Equal(1, HostRun.Count(first, "message Center: This piece is already waterproof."));
         Assert.Contains("Wood wall\\n<color=#66FF99><b>Waterproofed</b></color>", HostRun.Line(first, "hover"));
         Assert.Contains("sound WaterproofBrush_ResinRub volume=0.75 mixer=SFX", first);
         Assert.Contains("message Center: Aim at a wooden building piece within 5 metres.", output);
