@@ -240,7 +240,7 @@ public class WearNTear : MonoBehaviour
     public bool m_noRoofWear = true;
     public float m_health = 100f;
     public float m_rainWearPerSecond = 1f;
-    public bool m_highlighted;
+    public bool m_highlighted, m_wet;
     private float m_highlightUntil;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -263,7 +263,6 @@ public class WearNTear : MonoBehaviour
         if (raining && m_noRoofWear) m_health = Math.Max(0f, m_health - m_rainWearPerSecond * time);
         m_wet = raining && m_noRoofWear;
     }
-    public bool m_wet;
 
     public float GetHealthPercentage() { return m_health / 100f; }
 
