@@ -12,7 +12,7 @@ public class OtherModJobs
 {
     static string Chests => typeof(EasyCraftPlugin).Assembly.Location;
     static string BuildCamera => typeof(buildcamera::ValheimBuildCamera.BuildCameraPlugin).Assembly.Location;
-    const string Brush = "inventory open\ncraft WaterproofingBrush\ninventory close\nequip WaterproofingBrush\n";
+    const string Brush = CraftJobs.Craft + "equip WaterproofingBrush\n";
 
     [Fact]
     public void J10_CoatTakesResinFromAChestWhenNoneIsCarried()

@@ -328,7 +328,8 @@ namespace StandInHost
                     Frames(1);
                     break;
                 case "aim":
-                    Vector3 target = PieceNamed(w[1]).GetComponent<BoxCollider>().transform.position + PieceNamed(w[1]).GetComponent<BoxCollider>().center;
+                    BoxCollider box = PieceNamed(w[1]).GetComponent<BoxCollider>();
+                    Vector3 target = box.transform.position + box.center;
                     Vector3 d = (target - player.GetEyePoint()).normalized;
                     player.Look((float)(Math.Atan2(d.x, d.z) * 180d / Math.PI), (float)(-Math.Asin(d.y) * 180d / Math.PI));
                     Frames(1);
