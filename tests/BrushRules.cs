@@ -281,12 +281,7 @@ public class BrushRules
         {
             ZDO zdo = world.CreateNewZDO(Vector3.zero, 1);
             zdo.Set(Coated, coated);
-            ZDO sent = zdo.Clone();
-            sent.Set(Coated, false);
-            var package = new ZPackage();
-            sent.Serialize(package);
-            package.SetPos(0);
-            zdo.Deserialize(package);
+            StandInHost.Host.Receive(zdo, false);
             Assert.Equal(coated, zdo.GetBool(Coated, false));
         });
     }
@@ -297,7 +292,7 @@ public class BrushRules
         OnServer((world, log) =>
         {
             ZDO original = world.CreateNewZDO(new Vector3(1f, 2f, 3f), 5);
-            original.Set(Coated, true);
+            StandInHost.Host.Receive(original, true);
             _failDeserialize = true;
             world.Update(0f);
             Assert.Same(original, world.Objects.Single());

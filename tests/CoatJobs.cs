@@ -45,10 +45,11 @@ public class CoatJobs
     }
 
     [Fact]
-    public void J11_RainWearsUncoatedWoodOnly()
+    public void J11_RainWearsUncoatedWoodOnlyThroughTheWearGate()
     {
-        string output = HostRun.Run(Brush + "aim wood_wall\npress Mouse0\nweather Rain\nframes 600\nstatus");
-        Assert.Contains("coated=True health=100.0%", HostRun.Line(output, "piece wood_wall"));
+        string output = HostRun.Run("weather Rain\nframes 600\nstatus", "--coated", "wood_wall");
+        Assert.Contains("upgraded saved coatings=1", output);
+        Assert.Contains("coated=True health=100.0% tint=RGBA(0.946, 0.896, 0.834, 1.000) noRoofWear=True zdo=1:2", HostRun.Line(output, "piece wood_wall"));
         Assert.Contains("coated=False health=90.0%", HostRun.Line(output, "piece hardwood_beam"));
     }
 
@@ -61,13 +62,17 @@ public class CoatJobs
     }
 
     [Fact]
-    public void J13_DedicatedServerUpgradesSavedAndReceivedCoatings()
+    public void J13_DedicatedServerUpgradesSavedCoatingsInPlaceAndRecreatesReceivedOnes()
     {
-        string output = HostRun.Run("frames 2\nremote-coat hardwood_beam\nframes 2\nstatus", "--server", "--coated", "wood_wall");
+        ZDO saved = null;
+        string output = HostRun.Probe(null, "frames 2\nremote-coat hardwood_beam\nframes 2\nprobe\nstatus", new System.Action[] { () =>
+            saved = ZDOMan.instance.GetZDO(new ZDOID(1, 2)) }, "--server", "--coated", "wood_wall");
         Assert.Contains("[serverweather.world] Ready for vanilla clients; upgraded saved coatings=1", output);
-        Assert.Contains("[serverweather.protected] 1:2 -> 1:9", output);
-        Assert.Contains("coated=True health=100.0% tint=none noRoofWear=False zdo=1:9", HostRun.Line(output, "piece wood_wall"));
-        Assert.Contains("coated=True health=100.0% tint=none noRoofWear=False zdo=1:10", HostRun.Line(output, "piece hardwood_beam"));
+        Assert.True(saved.GetBool("HasFields", false) && saved.GetBool("HasFieldsWearNTear", false));
+        Assert.False(saved.GetBool("WearNTear.m_noRoofWear", true));
+        Assert.Contains("[serverweather.protected] 1:3 -> 1:9", output);
+        Assert.Contains("coated=True health=100.0% tint=none noRoofWear=True zdo=1:2", HostRun.Line(output, "piece wood_wall"));
+        Assert.Contains("coated=True health=100.0% tint=none noRoofWear=False zdo=1:9", HostRun.Line(output, "piece hardwood_beam"));
     }
 
     [Fact]

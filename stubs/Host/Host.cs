@@ -358,18 +358,23 @@ namespace StandInHost
                     Frames(1);
                     break;
                 case "remote-coat":
-                    ZDO zdo = PieceNamed(w[1]).GetComponent<ZNetView>().GetZDO();
-                    ZDO client = zdo.Clone();
-                    client.Set(CoatedHash, true);
-                    var package = new ZPackage();
-                    client.Serialize(package);
-                    package.SetPos(0);
-                    zdo.Deserialize(package);
+                    Receive(PieceNamed(w[1]).GetComponent<ZNetView>().GetZDO(), true);
                     Frames(1);
                     break;
                 case "status": Status(); break;
                 default: throw new ArgumentException("unknown command");
             }
+        }
+
+        /// <summary>A client's update of the object, with the coating flag as given, arrives and is deserialized.</summary>
+        public static void Receive(ZDO zdo, bool coated)
+        {
+            ZDO client = zdo.Clone();
+            client.Set(CoatedHash, coated);
+            var package = new ZPackage();
+            client.Serialize(package);
+            package.SetPos(0);
+            zdo.Deserialize(package);
         }
 
         static string Rot(Quaternion q) { return q.eulerAngles.ToString(); }

@@ -268,7 +268,7 @@ static class BrushServerProtection
         if (!ReferenceEquals(_world, __instance))
         {
             int migrated = 0;
-            foreach (var z in ___m_objectsByID.Values) if (ApplyNative(z)) { migrated++; if (Queued.Add(z.m_uid)) Pending.Enqueue(z.m_uid); }
+            foreach (var z in ___m_objectsByID.Values) if (ApplyNative(z)) migrated++;
             _world = __instance; _log?.Invoke("[serverweather.world] Ready for vanilla clients; upgraded saved coatings=" + migrated);
         }
         int work = Math.Min(32, Pending.Count);
