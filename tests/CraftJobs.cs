@@ -22,6 +22,8 @@ public class CraftJobs
             Recipe recipe = Assert.Single(ObjectDB.instance.m_recipes, WaterproofBrushPlugin.IsBrushRecipe);
             Assert.Empty(recipe.m_resources);
             Assert.Equal("$piece_workbench", recipe.m_craftingStation.m_name);
+            ObjectDB.instance.CopyOtherDB(ObjectDB.instance); // rebuilds the registers of a registered ObjectDB
+            Assert.Same(brush, byHash[WaterproofBrushPlugin.LegacyBrushHash]);
         } });
         Assert.Contains("[register.ok] prefab=WaterproofingBrush;", output);
         Assert.Contains("station=$piece_workbench; cost=free; network=True", output);

@@ -43,7 +43,8 @@ public sealed partial class WaterproofBrushPlugin
     {
         if (_registering) return;
         if (_registeredDb == db && _registeredScene == ZNetScene.instance && BrushPrefab && BrushRecipe &&
-            db.GetItemPrefab(BrushPrefabName) == BrushPrefab && db.m_recipes.Contains(BrushRecipe)) return;
+            db.GetItemPrefab(BrushPrefabName) == BrushPrefab && db.m_recipes.Contains(BrushRecipe) &&
+            ((Dictionary<int, GameObject>)DbByHash.GetValue(db)).TryGetValue(LegacyBrushHash, out GameObject legacy) && legacy == BrushPrefab) return;
         _registering = true;
         try
         {
