@@ -300,7 +300,7 @@ public sealed partial class WaterproofBrushPlugin
             BrushTarget target;
             if (!TryGetBrushTarget(player, out target))
             {
-                Tell(player, "Aim at a wooden building piece within " + (WaterproofCameraActive ? CameraWaterproofReach : 5f).ToString() + " metres.");
+                Tell(player, "Aim at a wooden building piece within " + (WaterproofCameraActive ? CameraWaterproofReach : 5f) + " metres.");
                 return;
             }
             WearNTear wear = target.Wear;
@@ -384,12 +384,12 @@ public sealed partial class WaterproofBrushPlugin
         if (!_chestResinResolved)
         {
             _chestResinResolved = true;
-            if (Chainloader.PluginInfos.TryGetValue("com.modmaking.easycraftfromownchests", out PluginInfo ecbc) && ecbc.Instance)
+            if (Chainloader.PluginInfos.TryGetValue("com.modmaking.easycraftfromownchests", out PluginInfo chestMod) && chestMod.Instance)
             {
                 try
                 {
                     _chestResin = new WaterproofBrushLogic.ChestResinCompatibility(
-                        ecbc.Instance.GetType(),
+                        chestMod.Instance.GetType(),
                         typeof(Player),
                         typeof(Recipe),
                         typeof(Inventory));
@@ -415,7 +415,7 @@ public sealed partial class WaterproofBrushPlugin
         WaterproofBrushLogic.ChestResinCompatibility chests = ChestResin();
         if (chests != null && chests.Available)
             return chests.Coat(player, player.GetInventory(),
-                WaterproofBrushPlugin.GameInventory.ResourceName("Resin"),
+                GameInventory.ResourceName("Resin"),
                 coating, out error);
 
         return WaterproofBrushLogic.Transactions.Coat(coating, inventory,
@@ -479,7 +479,7 @@ public sealed partial class WaterproofBrushPlugin
                 hud.m_pieceDescription.text = "Aim at wood";
             }
 
-            hud.m_pieceDescription.text += "\n" + _cameraKey.Value.ToString() + ": camera · both sticks: toggle" + (WaterproofCameraActive ? " · " + CameraWaterproofReach.ToString() + "m reach" : "");
+            hud.m_pieceDescription.text += "\n" + _cameraKey.Value + ": camera · both sticks: toggle" + (WaterproofCameraActive ? " · " + CameraWaterproofReach + "m reach" : "");
             foreach (GameObject requirement in hud.m_requirementItems)
                 requirement.SetActive(false);
         }

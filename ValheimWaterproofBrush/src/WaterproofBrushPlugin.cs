@@ -105,7 +105,7 @@ public sealed partial class WaterproofBrushPlugin : BaseUnityPlugin
             }
             VerifyPatches();
             Ready = true;
-            Logger.LogInfo("[startup.ok] Waterproofing Brush 1.0.25; game=" + Application.version + "; unity=" + Application.unityVersion + "; plugin=" + Info.Location);
+            Logger.LogInfo("[startup.ok] " + PluginName + " " + PluginVersion + "; game=" + Application.version + "; unity=" + Application.unityVersion + "; plugin=" + Info.Location);
         }
         catch (Exception ex)
         {
@@ -317,7 +317,7 @@ public sealed partial class WaterproofBrushPlugin : BaseUnityPlugin
             InventoryGui gui = InventoryGui.instance;
             Recipe selected = gui ? Selected(gui) : null;
             Player player = Player.m_localPlayer;
-            Logger.LogInfo("[status] version=1.0.25; ready=" + Ready + "; prefab=" + (BrushPrefab != null) + "; recipe=" + (BrushRecipe != null) + "; selected=" + (selected ? selected.name : "none") + "; selectedIsBrush=" + IsBrushRecipe(selected) + "; buttonActive=" + (gui && gui.m_craftButton && gui.m_craftButton.gameObject.activeInHierarchy) + "; buttonInteractable=" + (gui && gui.m_craftButton && gui.m_craftButton.interactable) + "; nativeCraftProgress=true; inventorySelfTest=" + _selfTestPassed + "; workbench=" + (player && AtWorkbench(player)) + "; wood=" + (player ? new GameInventory(player).Count("Wood") : -1));
+            Logger.LogInfo("[status] version=" + PluginVersion + "; ready=" + Ready + "; prefab=" + (BrushPrefab != null) + "; recipe=" + (BrushRecipe != null) + "; selected=" + (selected ? selected.name : "none") + "; selectedIsBrush=" + IsBrushRecipe(selected) + "; buttonActive=" + (gui && gui.m_craftButton && gui.m_craftButton.gameObject.activeInHierarchy) + "; buttonInteractable=" + (gui && gui.m_craftButton && gui.m_craftButton.interactable) + "; nativeCraftProgress=true; inventorySelfTest=" + _selfTestPassed + "; workbench=" + (player && AtWorkbench(player)) + "; wood=" + (player ? new GameInventory(player).Count("Wood") : -1));
             Patches doCraft = Harmony.GetPatchInfo(NativeCraftComplete);
             Logger.LogInfo("[status.patches] DoCrafting owners=" + (doCraft == null ? "NONE" : string.Join(",", doCraft.Owners.ToArray())));
             if (gui && gui.m_craftButton && InventoryGui.IsVisible() && EventSystem.current)

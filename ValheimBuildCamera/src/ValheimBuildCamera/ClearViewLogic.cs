@@ -65,8 +65,7 @@ namespace ValheimBuildCamera {
         /// active copy's token and "release" its Stop action.
         /// </summary>
         private static Dictionary<string, object> SharedLease() {
-            object value = AppDomain.CurrentDomain.GetData("Jalrovo.CameraClearView.Lease.v1");
-            Dictionary<string, object> existing = value as Dictionary<string, object>;
+            Dictionary<string, object> existing = AppDomain.CurrentDomain.GetData("Jalrovo.CameraClearView.Lease.v1") as Dictionary<string, object>;
             if (existing == null) {
                 existing = new Dictionary<string, object>();
                 AppDomain.CurrentDomain.SetData("Jalrovo.CameraClearView.Lease.v1", existing);
@@ -312,7 +311,7 @@ namespace ValheimBuildCamera {
             PluginInfo plugin;
             if (!Chainloader.PluginInfos.TryGetValue("valheim.buildcamera", out plugin) ||
                 plugin.Instance == owner) return;
-            System.Type type = plugin.Instance.GetType().Assembly.GetType("ValheimBuildCamera.ClearBuildingView");
+            Type type = plugin.Instance.GetType().Assembly.GetType("ValheimBuildCamera.ClearBuildingView");
             if (type == null || type == typeof(ClearBuildingView)) return;
             MethodInfo toggle = AccessTools.Method(type, "Toggle");
             externalStop = AccessTools.Method(type, "Stop");

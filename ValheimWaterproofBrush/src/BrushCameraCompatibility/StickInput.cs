@@ -30,7 +30,7 @@ namespace BrushCameraCompatibility
             {
                 Func<bool, float> call = (Func<bool, float>)Delegate.CreateDelegate(typeof(Func<bool, float>), flagged);
                 var parameter = flagged.GetParameters()[0];
-                bool value = parameter.HasDefaultValue && parameter.DefaultValue is bool && (bool)parameter.DefaultValue;
+                bool value = parameter.HasDefaultValue && parameter.DefaultValue is true;
                 return delegate { return call(value); };
             }
 

@@ -90,7 +90,7 @@ static class BrushHolsterPatch
 {
     static void Postfix(VisEquipment __instance, int hash, GameObject __result)
     {
-        if (__result && (hash == StringExtensionMethods.GetStableHashCode("WaterproofingBrush") || hash == -673997157))
+        if (__result && (hash == StringExtensionMethods.GetStableHashCode(WaterproofBrushPlugin.BrushPrefabName) || hash == WaterproofBrushPlugin.LegacyBrushHash))
         {
             // Stand the vanilla flat mesh blade-first.
             var owner = __instance.transform;
@@ -179,7 +179,7 @@ static class BrushWeatherProtection
         var view = wear.GetComponent<ZNetView>();
         if (!view || !view.IsValid()) return false;
         var zdo = view.GetZDO();
-        return zdo != null && zdo.GetBool(-166505142, false);
+        return zdo != null && zdo.GetBool(WaterproofBrushPlugin.WaterproofHash, false);
     }
 
     // Skip vanilla's rain wear for coated pieces.
@@ -245,7 +245,7 @@ static class BrushServerProtection
 
     internal static bool ApplyNative(ZDO data)
     {
-        if (data == null || !data.GetBool(-166505142, false)) return false;
+        if (data == null || !data.GetBool(WaterproofBrushPlugin.WaterproofHash, false)) return false;
         if (data.GetBool(FieldsKey, false) && data.GetBool(WearFieldsKey, false) && !data.GetBool(RainFieldKey, true)) return false;
         data.Set(FieldsKey, true); data.Set(WearFieldsKey, true); data.Set(RainFieldKey, false); return true;
     }
@@ -255,11 +255,11 @@ static class BrushServerProtection
         if (ApplyNative(data) && Queued.Add(data.m_uid)) Pending.Enqueue(data.m_uid);
     }
     internal static void BeforeReceive(ZDO __instance, out bool __state)
-        => __state = IsServer && !_recreating && __instance.GetBool(-166505142, false);
+        => __state = IsServer && !_recreating && __instance.GetBool(WaterproofBrushPlugin.WaterproofHash, false);
     internal static void AfterReceive(ZDO __instance, bool __state)
     {
         if (!IsServer || _recreating || Retiring.Contains(__instance.m_uid)) return;
-        if (__state && !__instance.GetBool(-166505142, false)) __instance.Set(-166505142, true);
+        if (__state && !__instance.GetBool(WaterproofBrushPlugin.WaterproofHash, false)) __instance.Set(WaterproofBrushPlugin.WaterproofHash, true);
         CoatingChanged(__instance);
     }
     internal static void BeforeWorldUpdate(ZDOMan __instance, Dictionary<ZDOID, ZDO> ___m_objectsByID, List<ZDOID> ___m_destroySendList)
@@ -276,7 +276,7 @@ static class BrushServerProtection
         {
             var id = Pending.Dequeue(); Queued.Remove(id);
             var z = __instance.GetZDO(id);
-            if (z == null || !z.IsValid() || Retiring.Contains(id) || ___m_destroySendList.Contains(id) || !z.GetBool(-166505142, false)) continue;
+            if (z == null || !z.IsValid() || Retiring.Contains(id) || ___m_destroySendList.Contains(id) || !z.GetBool(WaterproofBrushPlugin.WaterproofHash, false)) continue;
             try { Refresh(__instance, z); }
             catch (Exception e) { if (Queued.Add(id)) Pending.Enqueue(id); if (ReportedFailures.Add(id)) _log?.Invoke("[serverweather.refresh.failed] Will retry " + id + ": " + e); }
         }
